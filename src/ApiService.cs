@@ -1,0 +1,16 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace MetalLauncher;
+
+/// <summary>
+/// Disabled and Failed are separate values, so callers can tell them apart.
+/// </summary>
+public enum UpdateStatus
+{
+    Disabled,
+    UpToDate,
+    Available,
+    Failed
+}
+public enum UpdateStage { ContactingServer, VerifyingFiles, Downloading, Applying }
