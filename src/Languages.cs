@@ -31,10 +31,10 @@ public static class Languages
     };
 
     /// <summary>
-    /// Must stay declared after All: static initializers run in textual order, so moving it up
-    /// would leave it null.
+    /// All, then Admin. Must stay declared after both: static initializers run in textual
+    /// order, so moving it up would leave them null.
     /// </summary>
-    public static IReadOnlyList<LanguageOption> Selectable { get; } = All;
+    public static IReadOnlyList<LanguageOption> Selectable { get; } = [.. All, Admin];
 
     public static LanguageOption Get(string? value)
     {
@@ -43,7 +43,7 @@ public static class Languages
         var exact = Selectable.FirstOrDefault(language =>
             language.Id.Equals(normalized, StringComparison.OrdinalIgnoreCase)
             || language.Display.Equals(normalized, StringComparison.OrdinalIgnoreCase));
-        // Unknown values, including AdminId, resolve to DefaultId, so the result is never null.
+        // AdminId matches Admin here; unknown values resolve to DefaultId, so the result is never null.
         if (exact != null) return exact;
 
         // Compatibilidade com configs/atalhos antigos que gravavam o nome

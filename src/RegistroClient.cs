@@ -57,7 +57,7 @@ public sealed class RegistroClient : IDisposable
         if (uri.Scheme != Uri.UriSchemeHttp) return true;
         return string.Equals(uri.Host, "127.0.0.1", StringComparison.Ordinal)
             || string.Equals(uri.Host, "localhost", StringComparison.Ordinal)
-            || string.Equals(uri.Host, "::1", StringComparison.Ordinal);
+            || string.Equals(uri.Host, "[::1]", StringComparison.Ordinal);
     }
 
     /// <summary>False when no service is configured.</summary>

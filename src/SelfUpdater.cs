@@ -60,7 +60,7 @@ public sealed class SelfUpdater : IDisposable
         bool loopback =
             string.Equals(uri.Host, "127.0.0.1", StringComparison.Ordinal) ||
             string.Equals(uri.Host, "localhost", StringComparison.Ordinal) ||
-            string.Equals(uri.Host, "::1", StringComparison.Ordinal);
+            string.Equals(uri.Host, "[::1]", StringComparison.Ordinal);
         if (uri.Scheme == Uri.UriSchemeHttp && !loopback) return null;
 
         // A leading slash in the info path replaces UpdateUrl's path; otherwise it resolves
@@ -119,7 +119,7 @@ public sealed class SelfUpdater : IDisposable
             bool downloadLoopback =
                 string.Equals(download.Host, "127.0.0.1", StringComparison.Ordinal) ||
                 string.Equals(download.Host, "localhost", StringComparison.Ordinal) ||
-                string.Equals(download.Host, "::1", StringComparison.Ordinal);
+                string.Equals(download.Host, "[::1]", StringComparison.Ordinal);
             if (download.Scheme != Uri.UriSchemeHttp || !downloadLoopback) return null;
         }
 

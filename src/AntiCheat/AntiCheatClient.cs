@@ -73,7 +73,7 @@ public sealed class AntiCheatClient : IDisposable
         // Plain HTTP passes only when the host is one of the listed loopback names. Any other HTTP
         // host disables the client.
         if (baseUri.Scheme == Uri.UriSchemeHttp
-            && baseUri.Host is not ("127.0.0.1" or "localhost" or "::1"))
+            && baseUri.Host is not ("127.0.0.1" or "localhost" or "[::1]"))
             return null;
 
         return new Uri(baseUri, "/api/anticheat/");
