@@ -23,7 +23,7 @@ var version = settings["Version"] ?? "0.0.0";
 // The same secret string the launcher is built with.
 var secret = settings["Secret"] ?? "<AC_SIGNING_SECRET>";
 var regrasPath = settings["Regras"] ?? Path.Combine(AppContext.BaseDirectory, "regras.json");
-builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 var app = builder.Build();
 var log = app.Logger;
@@ -58,6 +58,8 @@ var tickets = new Dictionary<string, (DateTime Criado, string Estado, string? Di
 var contas = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 var validade = TimeSpan.FromMinutes(10);
 IResult Recusa(string motivo, int status = 400) => Results.Json(new RegistroErro(motivo), statusCode: status);
+bool Valido(string? ticket, out (DateTime Criado, string Estado, string? Discord) estado) =>
+    tickets.TryGetValue(ticket ?? "", out estado) && DateTime.UtcNow - estado.Criado <= validade;
 
 app.MapGet("/api/registro/config", () => registro);
 app.MapPost("/api/registro/iniciar", (HttpRequest request) =>
@@ -73,8 +75,7 @@ app.MapGet("/api/registro/verificar", (string ticket, string? nome) =>
 {
     lock (tickets)
     {
-        if (!tickets.TryGetValue(ticket, out var estado) || DateTime.UtcNow - estado.Criado > validade)
-            return Results.Content("Ticket unknown or expired.");
+        if (!Valido(ticket, out var estado)) return Results.Content("Ticket unknown or expired.");
         if (string.IsNullOrWhiteSpace(nome))
             return Results.Content($"""
                 <form><input type="hidden" name="ticket" value="{WebUtility.HtmlEncode(ticket)}">
@@ -89,17 +90,16 @@ app.MapGet("/api/registro/estado", (string ticket) =>
 {
     lock (tickets)
     {
-        if (!tickets.TryGetValue(ticket, out var estado) || DateTime.UtcNow - estado.Criado > validade)
-            return new RegistroEstado(RegistroEstado.Expirado, null);
-        return new RegistroEstado(estado.Estado, estado.Discord);
+        return Valido(ticket, out var estado)
+            ? new RegistroEstado(estado.Estado, estado.Discord)
+            : new RegistroEstado(RegistroEstado.Expirado, null);
     }
 });
 app.MapPost("/api/registro/concluir", (Conclusao pedido) =>
 {
     lock (tickets)
     {
-        if (!tickets.TryGetValue(pedido.Ticket ?? "", out var estado) || DateTime.UtcNow - estado.Criado > validade)
-            return Recusa("ticket expirado", 410);
+        if (!Valido(pedido.Ticket, out var estado)) return Recusa("ticket expirado", 410);
         if (estado.Estado != RegistroEstado.Verificado) return Recusa("ticket não verificado", 403);
         var login = pedido.Login ?? "";
         if (login.Length < registro.LoginMinimo || login.Length > registro.LoginMaximo
