@@ -215,8 +215,9 @@ public partial class ProfileShowcase : UserControl
 
     private void Reroll_Click(object sender, RoutedEventArgs e)
     {
-        // With one profile the loop below could never find a different one.
-        if (_profiles.Count <= 1) return;
+        // With one profile the loop below could never find a different one. Mid-fade the
+        // transition would be dropped, so the order position is left where it is.
+        if (_profiles.Count <= 1 || _transitioning) return;
         int next;
         do { next = _random.Next(_profiles.Count); }
         while (_profiles[next] == _current);

@@ -102,8 +102,8 @@ public sealed class RegistroClient : IDisposable
         return (ticket, null);
     }
 
-    /// <summary>One poll. Transport and parse errors read as null, so a
-    /// flapping connection does not end the wait.</summary>
+    /// <summary>One poll. Transport, status and parse errors and timeouts read
+    /// as null, so a flapping connection does not end the wait.</summary>
     public async Task<RegistroEstado?> EstadoAsync(
         string ticket, CancellationToken cancellationToken = default)
     {
@@ -113,9 +113,13 @@ public sealed class RegistroClient : IDisposable
             using HttpResponseMessage response = await _http.GetAsync(
                 new Uri(_base, "estado?ticket=" + Uri.EscapeDataString(ticket)),
                 cancellationToken);
+            // An error status, with or without a JSON body, is no state either.
+            if (!response.IsSuccessStatusCode) return null;
             return await response.Content.ReadFromJsonAsync<RegistroEstado>(cancellationToken);
         }
-        catch (Exception e) when (e is HttpRequestException or JsonException)
+        // A timeout is a TaskCanceledException too; only the caller's cancellation goes on up.
+        catch (Exception e) when (e is HttpRequestException or JsonException
+                                      || (e is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             return null;
         }

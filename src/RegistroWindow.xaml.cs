@@ -109,11 +109,6 @@ public partial class RegistroWindow : Window
                 await Task.Delay(IntervaloDeConsulta, _fechando.Token);
                 estado = await _registro.EstadoAsync(ticket, _fechando.Token);
             }
-            catch (OperationCanceledException) when (!_fechando.IsCancellationRequested)
-            {
-                // Um timeout de uma consulta não encerra a espera.
-                continue;
-            }
             catch (OperationCanceledException)
             {
                 return;

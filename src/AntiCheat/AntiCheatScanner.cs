@@ -187,10 +187,10 @@ public static partial class AntiCheatScanner
     private static IEnumerable<AntiCheatFinding> ModulosEstranhos(int jogoPid, string diretorioDoCliente,
         AntiCheatRuleSet regras, HashSet<string> jaVisto)
     {
-        // The trailing separator is trimmed for the prefix test. An empty directory turns off the
-        // client-folder exemption.
+        // The prefix test ends in one backslash, so a sibling folder whose name starts the same is
+        // not taken for the client's. An empty directory turns off the client-folder exemption.
         var doCliente = string.IsNullOrWhiteSpace(diretorioDoCliente)
-            ? "" : diretorioDoCliente.TrimEnd('\\', '/').ToLowerInvariant();
+            ? "" : diretorioDoCliente.TrimEnd('\\', '/').ToLowerInvariant() + "\\";
         var confiaveis = regras.RaizesDeConfianca();
         IReadOnlyList<string> modulos;
         try { modulos = AntiCheatNative.ProcessModules(jogoPid); }

@@ -120,11 +120,11 @@ public static class AntiCheatInjecao
                 ? "Programa com acesso de ESCRITA à memória do jogo"
                 : "Programa lendo a memória do jogo";
 
-            Somar(achados, jaVisto, "handle", rotulo,
+            // Only a holder actually reported counts toward the cap; a repeat takes no slot.
+            if (Somar(achados, jaVisto, "handle", rotulo,
                 escrita ? "alto" : "medio", Path.GetFileName(caminho),
-                $"{caminho} · pid {pid} · {Direitos(acesso)} · alvo {nomeDoJogo}");
-
-            contados++;
+                $"{caminho} · pid {pid} · {Direitos(acesso)} · alvo {nomeDoJogo}"))
+                contados++;
         }
     }
 
@@ -181,8 +181,12 @@ public static class AntiCheatInjecao
             }
 
             // Jogos abrem e fecham muita memória; o conjunto cresceria sem fim.
+            // Zerado, a próxima passada refaz a linha de base.
             if (RegioesConhecidas.Count > 4096)
+            {
                 RegioesConhecidas.Clear();
+                _pidDaLinhaDeBase = 0;
+            }
         }
 
         // On the baseline pass only regions that look like PE images are reported. The rest of
@@ -208,12 +212,12 @@ public static class AntiCheatInjecao
                 _ => ("informativo", "Memória executável sem arquivo no jogo"),
             };
 
-            Somar(achados, jaVisto, "memoria", motivo, nivel,
+            // A region folded into an earlier finding of the same label takes no slot.
+            if (Somar(achados, jaVisto, "memoria", motivo, nivel,
                 $"{nomeDoJogo} · {Protecao(regiao.Protecao)} {Tamanho(regiao.Tamanho)}",
                 $"0x{regiao.Endereco:X} · {(regiao.Mapeada ? "mapeada" : "privada")} · " +
-                $"primeiros bytes {Convert.ToHexString(regiao.Primeiros)}");
-
-            contadas++;
+                $"primeiros bytes {Convert.ToHexString(regiao.Primeiros)}"))
+                contadas++;
         }
 
         // This summary notes how many new regions the cap left out of the individual findings.
@@ -541,15 +545,17 @@ public static class AntiCheatInjecao
 
     // ----------------------------------------------------------------- achados
 
-    private static void Somar(
+    /// <summary>False when the same finding was already counted.</summary>
+    private static bool Somar(
         List<AntiCheatFinding> achados, HashSet<string> jaVisto, string tipo, string rotulo,
         string nivel, string nome, string detalhe)
     {
         // O mesmo programa segurando várias vezes, ou a mesma região marcada a
         // cada passada, vira um achado só; caso contrário a lista repete cada um.
         if (!jaVisto.Add((tipo + "|" + nome).ToLowerInvariant()))
-            return;
+            return false;
 
         achados.Add(new AntiCheatFinding(tipo, "", rotulo, nivel, nome, detalhe, "").Cortado());
+        return true;
     }
 }

@@ -40,4 +40,20 @@ public class RegistroClientTests
         Assert.Equal((null, "HTTP 503"), await bare.IniciarAsync());
         Assert.Null(await bare.ConfigAsync());
     }
+
+    [Fact]
+    public async Task A_poll_that_fails_or_times_out_reads_as_no_answer_yet()
+    {
+        var errorPage = Client(new StubHandler(_ => new HttpResponseMessage(HttpStatusCode.BadGateway)
+            { Content = new StringContent("<html><body>Bad Gateway</body></html>", Encoding.UTF8, "text/html") }));
+        Assert.Null(await errorPage.EstadoAsync("t1"));
+
+        var jsonError = Client(new StubHandler(_ => StubHandler.Json("""{"motivo":"ticket desconhecido"}""", HttpStatusCode.NotFound)));
+        Assert.Null(await jsonError.EstadoAsync("t1"));
+
+        // HttpClient reports its own timeout as a TaskCanceledException around a TimeoutException.
+        var timeout = Client(new StubHandler(_ => throw new TaskCanceledException("timeout", new TimeoutException())));
+        Assert.Null(await timeout.EstadoAsync("t1"));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => timeout.EstadoAsync("t1", new CancellationToken(true)));
+    }
 }
