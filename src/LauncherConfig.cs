@@ -10,7 +10,7 @@ namespace MetalLauncher;
 /// <summary>Config do launcher (persistida em launcher.config.json ao lado do exe).</summary>
 public sealed class LauncherConfig
 {
-    /// <summary>Endpoit canonico do server-portal em producao.</summary>
+    /// <summary>Endpoint canonico do server-portal em producao.</summary>
     public const string GameHost = "game.portal-host.example";
 
     /// <summary>Nome default do binario do client legacy.</summary>
@@ -28,7 +28,7 @@ public sealed class LauncherConfig
     public int GamePort { get; set; } = 3101;
     public string ClientExe { get; set; } = "";
     public string ClientDirectory { get; set; } = "";
-    public string Language { get; set; } = "en-US";
+    public string Language { get; set; } = Languages.DefaultId;
     public string UpdateUrl { get; set; } = "";
     public bool RequireUpdates { get; set; } = true;
     public string ApiUrl { get; set; } = "";

@@ -59,21 +59,21 @@ public sealed class LauncherCore
             return new LanguageReadiness(false, I18n.T(languageValue, "language_client_missing"));
         var clientDir = Path.GetDirectoryName(Config.ClientExe)!;
         var language = Languages.Get(languageValue);
-        if (language.Id == "adm")
+        if (language.Id == Languages.AdminId)
         {
             var available = AdminClients();
             return available.Count > 0
                 ? new LanguageReadiness(true, I18n.T(languageValue, "admin_ready", available.Count))
                 : new LanguageReadiness(true, I18n.T(languageValue, "admin_will_prepare"));
         }
-        if (File.Exists(Path.Combine(clientDir, "lang", language.Master)))
+        if (File.Exists(Path.Combine(clientDir, Languages.SubDir, language.Master)))
             return new LanguageReadiness(true, I18n.T(languageValue, "language_installed", language.Display));
         // Only English and Chinese can be bootstrapped from the client's own original file. Any
         // other language needs its master already in lang.
         var adminOriginalName = language.Id switch
         {
-            "en-US" => "mas_en.cvf",
-            "zh-CN" => "mas.cvf",
+            Languages.DefaultId => Languages.EnglishTarget,
+            "zh-CN" => Languages.ChineseTarget,
             _ => ""
         };
         var adminOriginal = adminOriginalName.Length > 0 ? Path.Combine(clientDir, adminOriginalName) : "";
@@ -90,11 +90,11 @@ public sealed class LauncherCore
     public (bool Ok, string? Error) EnsureLanguage(string clientDir, string? languageValue, IProgress<string>? progress = null)
     {
         var language = Languages.Get(languageValue);
-        var langDir = Path.Combine(clientDir, "lang");
-        var englishOrigin = Path.Combine(clientDir, "mas_en.cvf");
-        var chineseOrigin = Path.Combine(clientDir, "mas.cvf");
-        var englishMaster = Path.Combine(langDir, "mas_en.en.cvf");
-        var chineseMaster = Path.Combine(langDir, "mas.zh.cvf");
+        var langDir = Path.Combine(clientDir, Languages.SubDir);
+        var englishOrigin = Path.Combine(clientDir, Languages.EnglishTarget);
+        var chineseOrigin = Path.Combine(clientDir, Languages.ChineseTarget);
+        var englishMaster = Path.Combine(langDir, Languages.EnglishMaster);
+        var chineseMaster = Path.Combine(langDir, Languages.ChineseMaster);
         try
         {
             Directory.CreateDirectory(langDir);
@@ -102,7 +102,7 @@ public sealed class LauncherCore
 
             var activeLanguageFile = Path.Combine(langDir, "active.txt");
             var previousId = File.Exists(activeLanguageFile) ? File.ReadAllText(activeLanguageFile).Trim() : "";
-            var previousWasEnglish = previousId.Length == 0 || Languages.Get(previousId).Id == "en-US";
+            var previousWasEnglish = previousId.Length == 0 || Languages.Get(previousId).Id == Languages.DefaultId;
 
             // The only English original needed by the launcher is the
             // fixed master. Do not compare the user's possibly modified
@@ -115,7 +115,7 @@ public sealed class LauncherCore
                 if (!previousWasEnglish)
                     return (false, I18n.T(language.Id, "english_master_missing", "lang\\mas_en.en.cvf"));
                 if (!File.Exists(englishOrigin))
-                    return (false, I18n.T(language.Id, "original_missing", "mas_en.cvf"));
+                    return (false, I18n.T(language.Id, "original_missing", Languages.EnglishTarget));
                 CopyFileAtomically(englishOrigin, englishMaster);
             }
 
@@ -123,10 +123,10 @@ public sealed class LauncherCore
             {
                 // Once a language state has been saved, a missing Chinese master is reported
                 // rather than recreated from mas.cvf.
-                if (File.Exists(Path.Combine(langDir, "active-language.json")))
+                if (File.Exists(Path.Combine(langDir, Languages.StateFile)))
                     return (false, I18n.T(language.Id, "chinese_master_missing", "lang\\mas.zh.cvf"));
                 if (!File.Exists(chineseOrigin))
-                    return (false, I18n.T(language.Id, "original_missing", "mas.cvf"));
+                    return (false, I18n.T(language.Id, "original_missing", Languages.ChineseTarget));
                 CopyFileAtomically(chineseOrigin, chineseMaster);
             }
 
@@ -264,7 +264,7 @@ public sealed class LauncherCore
         var hostConfigurado = host;
         host = await Task.Run(() => LauncherConfig.ResolveGameHost(hostConfigurado));
 
-        var isAdmin = language.Id == "adm";
+        var isAdmin = language.Id == Languages.AdminId;
         // Administrator launches use the base language for files and arguments, while messages
         // stay in the chosen language.
         var clientLanguage = isAdmin ? Languages.AdminBase : language;
@@ -684,7 +684,7 @@ public sealed class LauncherCore
         LanguageOption language,
         string selectedMaster)
     {
-        var statePath = Path.Combine(langDir, "active-language.json");
+        var statePath = Path.Combine(langDir, Languages.StateFile);
         if (!File.Exists(statePath)) return false;
         try
         {
@@ -746,7 +746,7 @@ public sealed class LauncherCore
             MasterLastWriteUtcTicks = masterInfo.LastWriteTimeUtc.Ticks
         };
         File.WriteAllText(
-            Path.Combine(langDir, "active-language.json"),
+            Path.Combine(langDir, Languages.StateFile),
             JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }),
             new UTF8Encoding(false));
     }

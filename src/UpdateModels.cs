@@ -18,7 +18,7 @@ public sealed class UpdateManifest
     public string Version { get; set; } = "";
     public string Channel { get; set; } = "stable";
     public string BaseUrl { get; set; } = "files/";
-    public string LaunchExecutable { get; set; } = "d_mas_noac.exe";
+    public string LaunchExecutable { get; set; } = LauncherConfig.DefaultClientExeName;
     public DateTimeOffset PublishedAt { get; set; }
     public List<UpdateManifestFile> Files { get; set; } = [];
     public Dictionary<string, string> News { get; set; } = new();

@@ -18,7 +18,8 @@ public static class AntiCheatInjecao
 
     // PROCESS_VM_OPERATION + PROCESS_VM_WRITE + PROCESS_CREATE_THREAD +
     // PROCESS_DUP_HANDLE + PROCESS_SUSPEND_RESUME: o que injeção ou leitura de memória alheia exige.
-    private const uint DireitosDeEscrita = 0x0008u | 0x0020u | 0x0002u | 0x0040u | 0x0800u;
+    private const uint DireitosDeEscrita = AntiCheatNative.AcessoOperarMemoria | AntiCheatNative.AcessoEscreverMemoria
+        | AntiCheatNative.AcessoCriarThread | AntiCheatNative.AcessoDuplicarHandle | AntiCheatNative.AcessoSuspender;
 
     public static IReadOnlyList<AntiCheatFinding> Examinar(
         AntiCheatRuleSet regras, int jogoPid, HashSet<string> jaVisto)
@@ -109,7 +110,7 @@ public static class AntiCheatInjecao
                 continue;
 
             var escrita = (acesso & DireitosDeEscrita) != 0;
-            var leitura = (acesso & 0x0010u) != 0;   // PROCESS_VM_READ
+            var leitura = (acesso & AntiCheatNative.AcessoLerMemoria) != 0;
 
             // Handles with neither read nor write-type rights, such as query-only handles, are not
             // reported.
@@ -131,12 +132,12 @@ public static class AntiCheatInjecao
     private static string Direitos(uint acesso)
     {
         var partes = new List<string>(5);
-        if ((acesso & 0x0010u) != 0) partes.Add("ler");
-        if ((acesso & 0x0020u) != 0) partes.Add("escrever");
-        if ((acesso & 0x0008u) != 0) partes.Add("alterar protecao");
-        if ((acesso & 0x0002u) != 0) partes.Add("criar thread");
-        if ((acesso & 0x0040u) != 0) partes.Add("duplicar handle");
-        if ((acesso & 0x0800u) != 0) partes.Add("suspender");
+        if ((acesso & AntiCheatNative.AcessoLerMemoria) != 0) partes.Add("ler");
+        if ((acesso & AntiCheatNative.AcessoEscreverMemoria) != 0) partes.Add("escrever");
+        if ((acesso & AntiCheatNative.AcessoOperarMemoria) != 0) partes.Add("alterar protecao");
+        if ((acesso & AntiCheatNative.AcessoCriarThread) != 0) partes.Add("criar thread");
+        if ((acesso & AntiCheatNative.AcessoDuplicarHandle) != 0) partes.Add("duplicar handle");
+        if ((acesso & AntiCheatNative.AcessoSuspender) != 0) partes.Add("suspender");
         // When none of the listed bits is present, the raw mask is shown in hex so the detail is
         // never empty.
         return partes.Count > 0 ? string.Join("+", partes) : $"acesso 0x{acesso:X}";
