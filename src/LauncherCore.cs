@@ -261,8 +261,7 @@ public sealed class LauncherCore
         // spaces, so whitespace and quotes are refused.
         if (host.Length == 0 || host.Any(char.IsWhiteSpace) || host.Contains('"'))
             return (false, I18n.T(language.Id, "host_required"));
-        var hostConfigurado = host;
-        host = await Task.Run(() => LauncherConfig.ResolveGameHost(hostConfigurado));
+        host = await Task.Run(() => LauncherConfig.ResolveGameHost(host));
 
         var isAdmin = language.Id == Languages.AdminId;
         // Administrator launches use the base language for files and arguments, while messages

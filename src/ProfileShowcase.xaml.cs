@@ -95,8 +95,7 @@ public partial class ProfileShowcase : UserControl
     private ImageSource[] FramesFor(Profile profile)
     {
         if (!profile.Anims.TryGetValue(Anim, out var strip)) return Array.Empty<ImageSource>();
-        var sheetUri = strip.File;
-        if (_stripCache.TryGetValue(sheetUri, out var cached)) return cached;
+        if (_stripCache.TryGetValue(strip.File, out var cached)) return cached;
         var sheet = new BitmapImage();
         sheet.BeginInit();
         sheet.UriSource = new Uri($"pack://application:,,,/Assets/previews/{strip.File}");
@@ -111,7 +110,7 @@ public partial class ProfileShowcase : UserControl
             crop.Freeze();
             frames[i] = crop;
         }
-        _stripCache[sheetUri] = frames;
+        _stripCache[strip.File] = frames;
         return frames;
     }
 

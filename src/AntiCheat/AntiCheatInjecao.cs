@@ -389,7 +389,7 @@ public static class AntiCheatInjecao
             return null;
 
         // Number of sections is at +6 and SizeOfOptionalHeader at +20 of the file header.
-        var secoes = BitConverter.ToUInt16(bytes, deslocamento + 6);
+        var numeroDeSecoes = BitConverter.ToUInt16(bytes, deslocamento + 6);
         var tamanhoDoCabecalho = BitConverter.ToUInt16(bytes, deslocamento + 20);
 
         var opcional = deslocamento + 24;
@@ -406,12 +406,12 @@ public static class AntiCheatInjecao
         var relocRva = BitConverter.ToUInt32(bytes, pastas + 5 * 8);
         var relocTamanho = BitConverter.ToUInt32(bytes, pastas + 5 * 8 + 4);
 
-        var seções = new List<Secao>();
+        var secoes = new List<Secao>();
         var secoesBrutas = new List<(uint Rva, uint Bruto, uint Tamanho)>();
         // The section table follows the optional header at its declared size. Each entry is 40
         // bytes.
         var tabela = opcional + tamanhoDoCabecalho;
-        for (var i = 0; i < secoes; i++)
+        for (var i = 0; i < numeroDeSecoes; i++)
         {
             var reg = tabela + i * 40;
             if (reg + 40 > bytes.Length)
@@ -439,13 +439,13 @@ public static class AntiCheatInjecao
                 continue;
 
             var nome = Encoding.ASCII.GetString(bytes, reg, 8).TrimEnd('\0', ' ');
-            seções.Add(new Secao(
+            secoes.Add(new Secao(
                 nome.Length > 0 ? nome : $"secao{i}",
                 secaoVirtual,
                 bytes[(int)posicaoBruta..((int)posicaoBruta + copiar)]));
         }
 
-        return new Imagem(baseImagem, seções, Realocacoes(bytes, secoesBrutas, relocRva, relocTamanho));
+        return new Imagem(baseImagem, secoes, Realocacoes(bytes, secoesBrutas, relocRva, relocTamanho));
     }
 
     /// <summary>Lê a tabela de relocações do próprio arquivo, já convertida para endereços virtuais.</summary>

@@ -134,7 +134,7 @@ public sealed class AntiCheatMonitor : IDisposable
         }
 
         Registrar($"{achados.Count} achado(s): "
-                  + string.Join(", ", System.Linq.Enumerable.Take(achados, 5)
+                  + string.Join(", ", achados.Take(5)
                       .Select(a => $"{a.Regra}:{a.Nome}")));
 
         if (!await _cliente.AlertaAsync(MachineId.Value, _versao, _sessao, true, achados, cancelamento))

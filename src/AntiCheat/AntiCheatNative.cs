@@ -539,8 +539,6 @@ internal static class AntiCheatNative
                         uint acessoEfetivo = 0;
                         foreach (var itemCandidato in itens)
                         {
-                            var raw = itemCandidato.Handle;
-                            var acesso = itemCandidato.Acesso;
                             if (itemCandidato.Tipo != tipoAlvo)
                             {
                                 continue;
@@ -554,7 +552,7 @@ internal static class AntiCheatNative
                             // A raw handle value only has meaning inside its owner, so it is
                             // copied here with limited query rights and resolved with
                             // GetProcessId.
-                            if (!DuplicateHandle(donoHandle, raw, ProcessoAtual, out var copia, ProcessQueryLimitedInformation, false, 0))
+                            if (!DuplicateHandle(donoHandle, itemCandidato.Handle, ProcessoAtual, out var copia, ProcessQueryLimitedInformation, false, 0))
                             {
                                 continue;
                             }
@@ -566,7 +564,7 @@ internal static class AntiCheatNative
                                     // Merges the access masks of every handle this owner holds to
                                     // the game. An owner whose handles all have a zero mask is
                                     // left out.
-                                    acessoEfetivo |= acesso;
+                                    acessoEfetivo |= itemCandidato.Acesso;
                                 }
                             }
                             finally
@@ -617,7 +615,7 @@ internal static class AntiCheatNative
 
             // ProcessPath opens its own handle by pid, so processId must name the same process
             // this Alvo holds.
-            string principal = AntiCheatNative.ProcessPath(processId);
+            string principal = ProcessPath(processId);
             int count = Math.Min(modulos.Length, (int)((long)needed / IntPtr.Size));
             var nome = new StringBuilder(4096);
             for (int i = 0; i < count; i++)

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace MetalLauncher.AntiCheat;
 
-/// Agente 1, o juiz. Examina o nome canônico de cada processo em execução, o caminho de
+/// Examina o nome canônico de cada processo em execução, o caminho de
 /// onde veio, o hash do arquivo e as janelas visíveis, e cruza tudo com a lista publicada
 /// no servidor.
 public static partial class AntiCheatScanner
@@ -67,7 +67,7 @@ public static partial class AntiCheatScanner
             // Cada janela traz só o PID do dono. Para o nome do processo e o caminho do
             // executável sem abrir um OpenProcess por janela, aproveita a foto que ja foi
             // tirada acima e indexa pelo PID.
-            var portaPorPid = processos.ToDictionary(processo => processo.Id);
+            var processoPorPid = processos.ToDictionary(processo => processo.Id);
             foreach (var janela in Janelas())
             {
                 // The launcher's own windows are skipped, just as its process is left out of the
@@ -75,7 +75,7 @@ public static partial class AntiCheatScanner
                 if (janela.ProcessId == euMesmo) continue;
                 // The owner is null when the window belongs to a process missing from the
                 // snapshot. The detail then falls back to "pid N".
-                portaPorPid.TryGetValue(janela.ProcessId, out var dono);
+                processoPorPid.TryGetValue(janela.ProcessId, out var dono);
                 var titulo = janela.Title.ToLowerInvariant();
                 var classe = janela.ClassName.ToLowerInvariant();
                 foreach (var regra in janelasCheat)
